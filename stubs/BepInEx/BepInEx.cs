@@ -46,7 +46,9 @@ namespace BepInEx
             // Into the load context the loader itself runs in, so each game instance of the host's part has its own copy.
             Type contexts = Type.GetType("System.Runtime.Loader.AssemblyLoadContext", true);
             object context = contexts.GetMethod("GetLoadContext").Invoke(null, new object[] { typeof(PluginLoader).Assembly });
-            var assembly = (Assembly)contexts.GetMethod("LoadFromAssemblyPath").Invoke(context, new object[] { Path.GetFullPath(dllPath) });
+            string assemblyName = AssemblyName.GetAssemblyName(dllPath).Name;
+            var assembly = ((IEnumerable<Assembly>)contexts.GetProperty("Assemblies").GetValue(context)).FirstOrDefault(a => a.GetName().Name == assemblyName)
+                ?? (Assembly)contexts.GetMethod("LoadFromAssemblyPath").Invoke(context, new object[] { Path.GetFullPath(dllPath) });
             var plugins = new List<BaseUnityPlugin>();
             foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
             {

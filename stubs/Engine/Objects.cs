@@ -140,9 +140,10 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
+            destroyed = true; Transform own = transform;
+            foreach (Transform child in own.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToArray()) c.DestroyNow();
-            transform.parent?.children.Remove(transform);
+            own.parent?.children.Remove(own);
             base.DestroyNow();
         }
     }
@@ -329,7 +330,7 @@ namespace UnityEngine
         /// <summary>Destroys every live object and drops pending work; time keeps running forward.</summary>
         public static void Reset()
         {
-            foreach (Object o in Object.Live.Values.ToArray()) if (o is GameObject g && g.transform.parent is null) Object.Destroy(g);
+            foreach (Object o in Object.Live.Values.ToArray()) if (o is GameObject g && g && g.transform.parent is null) Object.Destroy(g);
             foreach (Object o in Object.Live.Values.ToArray()) o.destroyed = true;
             Object.Live.Clear(); Routines.Clear(); Delayed.Clear(); Collider.All.Clear(); AI.NavMesh.ClearSurface();
             LethalLib.Modules.Enemies.Reset(); BepInEx.Logging.ManualLogSource.Lines.Clear();
