@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
+using System.Reflection;
+using GameNetcodeStuff;
 using JunkerQueenHost;
+using JunkerQueenMod;
+using UnityEngine;
 
 /// <summary>Each test's fresh world, started as the example starts it, and what the tests read from it.</summary>
 static class World
@@ -24,4 +29,31 @@ static class World
     public static string[] Lines(string tag) => Game.Log.Where(l => l.Contains(tag)).ToArray();
     public static bool Logged(string tag) => Lines(tag).Length > 0;
     public static int Controllers(Game game) => game.Plugin.transform.childCount;
+    /// <summary>A private field of the first Queen's controller, read as the tests need it.</summary>
+    public static T Field<T>(Game game, string name) => (T)typeof(JunkerQueenMod.QueenController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)
+        .GetValue(game.Plugin.transform.GetChild(0).GetComponent<JunkerQueenMod.QueenController>());
+    public static ChargeState.Phase Phase(Game game) => Field<ChargeState>(game, "rules").Current;
+    /// <summary>Runs frames, calling back after each, until the condition holds or the time is up; says whether it held.</summary>
+    public static bool RunUntil(Game game, float seconds, Func<bool> condition, Action eachFrame = null)
+    {
+        for (float t = 0; t < seconds; t += Game.FrameSeconds) { game.Run(Game.FrameSeconds); eachFrame?.Invoke(); if (condition()) return true; }
+        return false;
+    }
+    /// <summary>The names of the voice clips started while the frames run.</summary>
+    public static List<string> Voices(Game game, float seconds, Func<bool> until = null)
+    {
+        var heard = new List<string>(); var sources = new HashSet<int>();
+        RunUntil(game, seconds, until ?? (() => false), () =>
+        {
+            foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
+                if (s.name == "JunkerQueenDialogue" && s.lastPlayed && sources.Add(s.GetInstanceID())) heard.Add(s.lastPlayed.name);
+        });
+        return heard;
+    }
+    public static PlayerControllerB Place(PlayerControllerB player, Vector3 at, Vector3 facing = default)
+    {
+        player.transform.position = at;
+        if (facing != default) player.transform.rotation = Quaternion.LookRotation(facing);
+        return player;
+    }
 }
