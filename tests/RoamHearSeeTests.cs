@@ -16,7 +16,7 @@ public class RoamTests
         var queen = game.Spawn(Level.QueenSpawn);
         var visited = new HashSet<GameObject>(); float nearDoor = -1, opened = -1;
         var voices = Voices(game, 45f);
-        Assert.Contains(voices, v => v.StartsWith("Roam-"));
+        Assert.Contains(voices, v => v.name.StartsWith("Roam-"));
         RunUntil(game, 60f, () => visited.Count >= 3, () =>
         {
             foreach (GameObject node in game.Level.Nodes) if ((node.transform.position - queen.transform.position).magnitude < 1f) visited.Add(node);

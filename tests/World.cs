@@ -16,7 +16,9 @@ static class World
     {
         string configFolder = Directory.CreateTempSubdirectory("jq-config").FullName;
         if (config != null) File.WriteAllText(Path.Combine(configFolder, "modauthor.junkerqueen.test.cfg"), config);
-        return new Game(pluginFolder ?? Built, configFolder, 0, nativeMaterial);
+        var game = new Game(pluginFolder ?? Built, configFolder, 0, nativeMaterial);
+        Stamped.Clear(); BepInEx.Logging.ManualLogSource.Echo = line => Stamped.Add((Time.time, line));
+        return game;
     }
     /// <summary>A copy of the built plug-in's folder with some files replaced (or, given null, left out).</summary>
     public static string Folder(params (string file, byte[] data)[] changes)
@@ -40,16 +42,20 @@ static class World
         return false;
     }
     /// <summary>The names of the voice clips started while the frames run.</summary>
-    public static List<string> Voices(Game game, float seconds, Func<bool> until = null)
+    public static List<(float at, string name, float length, Vector3 where)> Voices(Game game, float seconds, Func<bool> until = null, Action eachFrame = null)
     {
-        var heard = new List<string>(); var sources = new HashSet<int>();
+        var heard = new List<(float, string, float, Vector3)>(); var sources = new HashSet<int>();
         RunUntil(game, seconds, until ?? (() => false), () =>
         {
             foreach (AudioSource s in Resources.FindObjectsOfTypeAll<AudioSource>())
-                if (s.name == "JunkerQueenDialogue" && s.lastPlayed && sources.Add(s.GetInstanceID())) heard.Add(s.lastPlayed.name);
+                if (s.name == "JunkerQueenDialogue" && s.lastPlayed && sources.Add(s.GetInstanceID())) heard.Add((Time.time, s.lastPlayed.name, s.lastPlayed.length, s.transform.position));
+            eachFrame?.Invoke();
         });
         return heard;
     }
+    /// <summary>When a line with the tag was first logged.</summary>
+    public static float At(string tag) => Stamped.First(l => l.line.Contains(tag)).at;
+    static readonly List<(float at, string line)> Stamped = new List<(float, string)>();
     public static PlayerControllerB Place(PlayerControllerB player, Vector3 at, Vector3 facing = default)
     {
         player.transform.position = at;
