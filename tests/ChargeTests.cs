@@ -1,9 +1,3 @@
-using System.Linq;
-using JunkerQueenHost;
-using JunkerQueenMod;
-using UnityEngine;
-using Xunit;
-using static World;
 
 public class ChargeTests
 {

@@ -1,10 +1,4 @@
-using System.IO;
-using System.Linq;
-using JunkerQueenHost;
 using LethalLib.Modules;
-using UnityEngine;
-using Xunit;
-using static World;
 
 public class LoadTests
 {

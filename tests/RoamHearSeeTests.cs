@@ -1,10 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using JunkerQueenHost;
-using JunkerQueenMod;
-using UnityEngine;
-using Xunit;
-using static World;
 
 public class RoamTests
 {

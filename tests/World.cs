@@ -1,12 +1,5 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Collections.Generic;
 using System.Reflection;
 using GameNetcodeStuff;
-using JunkerQueenHost;
-using JunkerQueenMod;
-using UnityEngine;
 
 /// <summary>Each test's fresh world, started as the example starts it, and what the tests read from it.</summary>
 static class World
