@@ -76,6 +76,25 @@ namespace JunkerQueenHost
 
         public void Leave() { Round.shipIsLeaving = true; }
 
-        public static string[] Log => ManualLogSource.Lines.ToArray();
+        public string[] Log => ManualLogSource.Lines.ToArray();
+
+        // What crosses between peers in their own load contexts, in the framework's types only.
+        public ulong SpawnQueen(float x, float y, float z, ulong replicaOf = 0) => Spawn(new Vector3(x, y, z), replicaOf).NetworkObjectId;
+        public EnemyAI Queen(ulong id) => Rounds.SpawnedEnemies.FirstOrDefault(e => e && e.NetworkObjectId == id);
+        public void Despawn(ulong id) { EnemyAI queen = Queen(id); if (queen) queen.NetworkObject.Despawn(); }
+        public void Move(float x, float y, float z, float facingX, float facingZ)
+        {
+            Local.transform.position = new Vector3(x, y, z); Local.transform.rotation = Quaternion.LookRotation(new Vector3(facingX, 0, facingZ));
+        }
+        /// <summary>The local player's state as the game's networking sends it to the other peers.</summary>
+        public object[] Pose() => new object[] { Local.transform.position.x, Local.transform.position.y, Local.transform.position.z, Local.transform.rotation.x, Local.transform.rotation.y, Local.transform.rotation.z, Local.transform.rotation.w, Local.isPlayerDead, Local.isInsideFactory };
+        public void Follow(object[] pose)
+        {
+            Remote.transform.position = new Vector3((float)pose[0], (float)pose[1], (float)pose[2]);
+            Remote.transform.rotation = new Quaternion((float)pose[3], (float)pose[4], (float)pose[5], (float)pose[6]);
+            Remote.isPlayerDead = (bool)pose[7]; Remote.isPlayerControlled = !Remote.isPlayerDead; Remote.isInsideFactory = (bool)pose[8];
+        }
+        /// <summary>The clips this peer's listener hears being played now.</summary>
+        public string[] Heard() => Resources.FindObjectsOfTypeAll<AudioSource>().Where(s => s.isPlaying && s.lastPlayed).Select(s => s.lastPlayed.name).ToArray();
     }
 }

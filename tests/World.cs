@@ -9,7 +9,7 @@ static class World
     {
         string configFolder = Directory.CreateTempSubdirectory("jq-config").FullName;
         if (config != null) File.WriteAllText(Path.Combine(configFolder, "modauthor.junkerqueen.test.cfg"), config);
-        var game = new Game(pluginFolder ?? Built, configFolder, 0, nativeMaterial);
+        var game = current = new Game(pluginFolder ?? Built, configFolder, 0, nativeMaterial);
         Stamped.Clear(); BepInEx.Logging.ManualLogSource.Echo = line => Stamped.Add((Time.time, line));
         return game;
     }
@@ -21,7 +21,8 @@ static class World
         foreach (var (file, data) in changes) { File.Delete(Path.Combine(folder, file)); if (data != null) File.WriteAllBytes(Path.Combine(folder, file), data); }
         return folder;
     }
-    public static string[] Lines(string tag) => Game.Log.Where(l => l.Contains(tag)).ToArray();
+    static Game current;
+    public static string[] Lines(string tag) => current.Log.Where(l => l.Contains(tag)).ToArray();
     public static bool Logged(string tag) => Lines(tag).Length > 0;
     public static int Controllers(Game game) => game.Plugin.transform.childCount;
     /// <summary>A private field of the first Queen's controller, read as the tests need it.</summary>
