@@ -85,6 +85,10 @@ public class ChargeTests
         var death = voices.Last();
         Assert.StartsWith("Junker_Queen_-_(prolonged_screaming)", death.name);
         Assert.InRange(death.where.x, 6f, 8f);
+        // Her controller outlives her until the death line has played.
+        Assert.Equal(1, Controllers(game));
+        game.Run(death.length + .3f);
+        Assert.Equal(0, Controllers(game));
 
         (game, queen) = Scene(new Vector3(9, 0, -3), Vector3.right, new Vector3(13, 0, -3), Vector3.left, "[Attack]\nDamage = 0\n");
         Assert.True(RunUntil(game, 8f, () => Logged("JQ_LANDED")));

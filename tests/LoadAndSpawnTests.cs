@@ -17,6 +17,16 @@ public class LoadTests
     }
 
     [Fact]
+    public void VolumeIsClampedAndDelaysAreFlooredAsLoaded()
+    {
+        var game = Start(config: "[Audio]\nMovementLoopVolume = 5\n[Movement]\nRoamingDoorOpenSeconds = -2\n"); game.Land();
+        game.Spawn(new Vector3(-6, 0, 0));
+        Assert.True(RunUntil(game, 20f, () => Logged("JQ_ROAM_DOOR_OPEN")));
+        Assert.Contains("waited 0 seconds", Lines("JQ_ROAM_DOOR_OPEN").Single());
+        Assert.Equal(1f, Resources.FindObjectsOfTypeAll<AudioSource>().Single(s => s.name == "JunkerQueenMovementScrape").volume);
+    }
+
+    [Fact]
     public void AMissingOrBrokenBundleIsLoggedAndDisablesThePlugin()
     {
         foreach (byte[] bundle in new[] { null, new byte[] { 1, 2, 3 } })
@@ -53,6 +63,18 @@ public class SpawnTests
         Assert.True(used != native && used.shader == native.shader && used.name.StartsWith("JQ_Game_"));
         Assert.NotNull(queen.transform.Find("JunkerQueenScanNode").GetComponent<ScanNodeProperties>());
         Assert.NotNull(queen.transform.Find("MapDot").GetComponent<MeshRenderer>());
+    }
+
+    [Fact]
+    public void TheRadarDotIsRetriedUntilTheGamesDotIsComplete()
+    {
+        var game = Start(); game.Land();
+        MeshFilter source = Resources.FindObjectsOfTypeAll<EnemyType>().Single(t => t.enemyName == "Crawler").enemyPrefab.GetComponentsInChildren<MeshFilter>(true).Single();
+        Mesh mesh = source.sharedMesh; source.sharedMesh = null;
+        var queen = game.Spawn(Level.QueenSpawn); game.Run(1.5f);
+        Assert.True(Logged("radar=False") && !queen.transform.Find("MapDot"));
+        source.sharedMesh = mesh; game.Run(1f);
+        Assert.True(Logged("JQ_RADAR_READY") && queen.transform.Find("MapDot"));
     }
 
     [Fact]
