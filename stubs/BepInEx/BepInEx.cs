@@ -69,7 +69,7 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigEntry<T> { public T Value { get; set; } public string Description { get; internal set; } }
+    public sealed class ConfigEntry<T> { public T Value { get; set; } }
 
     /// <summary>A plain `[Section]` / `Key = value` file; a value a user edited is read back, a missing key is written with its default.</summary>
     public sealed class ConfigFile
@@ -93,7 +93,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (at >= 0) try { value = (T)Convert.ChangeType(entries[at].value, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
             else { entries.Add((section, key, Convert.ToString(defaultValue, CultureInfo.InvariantCulture), description)); Save(); }
-            return new ConfigEntry<T> { Value = value, Description = description };
+            return new ConfigEntry<T> { Value = value };
         }
         void Save()
         {

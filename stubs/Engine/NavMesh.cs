@@ -121,7 +121,6 @@ namespace UnityEngine.AI
         public Vector3 velocity => hasPath && !isStopped ? lastVelocity : Vector3.zero;
         public Vector3 nextPosition { get => position; set => position = value; }
         public Vector3 steeringTarget => corners.Count > 0 ? corners[0] : position;
-        public Vector3 destination => corners.Count > 0 ? corners[corners.Count - 1] : position;
         public float remainingDistance
         {
             get { float d = 0f; Vector3 at = position; foreach (Vector3 c in corners) { d += Vector3.Distance(at, c); at = c; } return d; }

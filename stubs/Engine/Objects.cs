@@ -285,10 +285,7 @@ namespace UnityEngine
 
     public sealed class AnimationCurve
     {
-        readonly float level;
-        AnimationCurve(float level) { this.level = level; }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(value);
-        public float Evaluate(float t) => level;
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve();
     }
 
     public static class Debug

@@ -61,7 +61,7 @@ namespace UnityEngine
         public int renderQueue = 2000;
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        public readonly HashSet<string> keywords = new HashSet<string>();
+        readonly HashSet<string> keywords = new HashSet<string>();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
@@ -75,9 +75,7 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => Get<Texture>(property);
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => Get<float>(property);
         public void SetVector(string property, Vector4 value) => values[property] = value;
-        public Vector4 GetVector(string property) => Get<Vector4>(property);
         public void SetTextureScale(string property, Vector2 value) => values[property + "_ST.scale"] = value;
         public void SetTextureOffset(string property, Vector2 value) => values[property + "_ST.offset"] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
@@ -109,11 +107,11 @@ namespace UnityEngine
         public float volume = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, reverbZoneMix = 1f;
         public AudioRolloffMode rolloffMode;
         [NonSerialized] float playingUntil = float.NegativeInfinity;
-        /// <summary>The clip last started, by Play or PlayOneShot, and its volume scale.</summary>
-        [NonSerialized] public AudioClip lastPlayed; [NonSerialized] public float lastScale;
+        /// <summary>The clip last started, by Play or PlayOneShot.</summary>
+        [NonSerialized] public AudioClip lastPlayed;
         public bool isPlaying => enabled && gameObject.activeInHierarchy && Time.time < playingUntil;
-        public void Play() { if (!clip) return; lastPlayed = clip; lastScale = 1f; playingUntil = loop ? float.PositiveInfinity : Time.time + clip.length; }
-        public void PlayOneShot(AudioClip shot, float volumeScale = 1f) { if (!shot) return; lastPlayed = shot; lastScale = volumeScale; playingUntil = Math.Max(playingUntil, Time.time + shot.length); }
+        public void Play() { if (!clip) return; lastPlayed = clip; playingUntil = loop ? float.PositiveInfinity : Time.time + clip.length; }
+        public void PlayOneShot(AudioClip shot, float volumeScale = 1f) { if (!shot) return; lastPlayed = shot; playingUntil = Math.Max(playingUntil, Time.time + shot.length); }
         public void Stop() { playingUntil = float.NegativeInfinity; }
     }
 }

@@ -33,7 +33,6 @@ namespace Unity.Netcode
         void Start(ulong id, bool server) { IsListening = true; IsServer = server; LocalClientId = id; CustomMessagingManager = new CustomMessagingManager(this); }
         /// <summary>The host's part connects a client to this server.</summary>
         public void Connect(ulong clientId) { if (!connected.Contains(clientId)) connected.Add(clientId); }
-        public void Shutdown() { IsListening = false; connected.Clear(); }
         /// <summary>A message arrives from another peer; its handler runs during this peer's next frame.</summary>
         public void Receive(string name, ulong sender, byte[] payload) => CustomMessagingManager?.inbox.Add((name, sender, payload));
         void Update() { CustomMessagingManager?.Deliver(); }
