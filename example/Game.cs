@@ -49,8 +49,8 @@ namespace JunkerQueenHost
             var type = ScriptableObject.CreateInstance<EnemyType>(); type.enemyName = "Crawler"; type.enemyPrefab = crawler;
             Level = Level.Build(); Rounds.insideAINodes = Level.Nodes;
             ulong otherId = localClientId == 0 ? 1UL : 0UL;
-            Local = Level.Player(localClientId, new Vector3(10, 0, -4), false);
-            Remote = Level.Player(otherId, new Vector3(10, 0, -5), false);
+            Local = Level.Player(localClientId, new Vector3(10, 0, -4));
+            Remote = Level.Player(otherId, new Vector3(10, 0, -5));
             Round.localPlayerController = Local; Round.allPlayerScripts = new[] { Local, Remote };
         }
 

@@ -50,7 +50,7 @@ namespace JunkerQueenHost
         }
 
         /// <summary>A player as the game spawns one: controller capsule, camera at eye height, network object owned by its client.</summary>
-        public static PlayerControllerB Player(ulong clientId, Vector3 position, bool spawned)
+        public static PlayerControllerB Player(ulong clientId, Vector3 position)
         {
             var go = new GameObject("Player" + clientId) { layer = 3 };
             go.transform.position = position;
@@ -61,7 +61,6 @@ namespace JunkerQueenHost
             player.gameplayCamera = eye.AddComponent<Camera>();
             player.playerClientId = player.actualClientId = clientId; player.isInsideFactory = true;
             player.voicePlayerState = new Dissonance.VoicePlayerState { IsConnected = true };
-            if (spawned) network.Spawn();
             return player;
         }
     }

@@ -3,17 +3,12 @@ using System.Reflection;
 /// <summary>A host and a client as the start runs them, each in its own load context.</summary>
 public class PeerTests
 {
-    static Lobby Lobby(out dynamic host, out dynamic client, out ulong id)
+    static Lobby Lobby(out dynamic host, out dynamic client, out ulong id, float x = -8, float z = -3)
     {
         var lobby = new Lobby(Built, Directory.CreateTempSubdirectory("jq-config").FullName, echo: _ => { });
         host = lobby.Host; client = lobby.Client;
-        lobby.Land(); id = lobby.Spawn(-8, 0, -3); lobby.Run(.1f);
+        lobby.Land(); id = lobby.Spawn(x, 0, z); lobby.Run(.1f);
         return lobby;
-    }
-    static bool RunUntil(Lobby lobby, float seconds, Func<bool> condition)
-    {
-        for (float t = 0; t < seconds; t += Game.FrameSeconds) { lobby.Run(Game.FrameSeconds); if (condition()) return true; }
-        return false;
     }
     static int Count(dynamic peer, string tag) => ((string[])peer.Log).Count(l => l.Contains(tag));
 
@@ -23,7 +18,7 @@ public class PeerTests
         var lobby = Lobby(out dynamic host, out dynamic client, out ulong id);
         Assert.False((bool)client.Queen(id).agent.enabled);
         client.Move(-8f, 0f, 3f, 0f, -1f);
-        Assert.True(RunUntil(lobby, 6f, () => client.Hud.shakes.Count > 0));
+        Assert.True(RunUntil(lobby.Run, 6f, () => client.Hud.shakes.Count > 0));
         Assert.Equal(1, Count(host, "JQ_CHARGE_BEGIN"));
         lobby.Run(4f);
         dynamic a = host.Queen(id).transform.position, b = client.Queen(id).transform.position;
@@ -36,15 +31,13 @@ public class PeerTests
     {
         var lobby = Lobby(out dynamic host, out dynamic client, out ulong id);
         client.Move(-8f, 0f, 3f, 0f, -1f);
-        Assert.True(RunUntil(lobby, 3f, () => ((string[])client.Heard()).Any(n => n.EndsWith("-Oi"))));
+        Assert.True(RunUntil(lobby.Run, 3f, () => ((string[])client.Heard()).Any(n => n.EndsWith("-Oi"))));
 
-        lobby = new Lobby(Built, Directory.CreateTempSubdirectory("jq-config").FullName, echo: _ => { });
-        host = lobby.Host; client = lobby.Client; lobby.Land();
+        lobby = Lobby(out host, out client, out id, 4, -3);
         host.Move(10f, 0f, 1f, -1f, 0f);
-        id = lobby.Spawn(4, 0, -3);
-        Assert.True(RunUntil(lobby, 8f, () => host.Queen(id) == null));
+        Assert.True(RunUntil(lobby.Run, 8f, () => host.Queen(id) == null));
         Assert.True(client.Queen(id) == null);
-        Assert.True(RunUntil(lobby, .2f, () => ((string[])client.Heard()).Any(n => n.StartsWith("Junker_Queen_-_(prolonged_screaming)"))));
+        Assert.True(RunUntil(lobby.Run, .2f, () => ((string[])client.Heard()).Any(n => n.StartsWith("Junker_Queen_-_(prolonged_screaming)"))));
     }
 
     /// <summary>The client's player stands in front of her; the client's acknowledgements are held back for the test to pass on.</summary>
@@ -62,14 +55,14 @@ public class PeerTests
     {
         var acks = new List<(string name, byte[] bytes)>();
         var lobby = Hunted(out dynamic host, out dynamic client, acks);
-        Assert.True(RunUntil(lobby, 8f, () => (int)client.Local.health == 50));
-        Assert.True(RunUntil(lobby, 20f, () => (bool)client.Local.isPlayerDead));
+        Assert.True(RunUntil(lobby.Run, 8f, () => (int)client.Local.health == 50));
+        Assert.True(RunUntil(lobby.Run, 20f, () => (bool)client.Local.isPlayerDead));
         lobby.Run(.1f);
         Assert.Equal(0, Count(host, "JQ_KILL_CONFIRMED"));
         foreach (var (name, bytes) in acks) host.Network.Receive(name, 1UL, bytes);
         lobby.Run(.1f);
         Assert.Equal(1, Count(host, "JQ_KILL_CONFIRMED"));
-        Assert.True(RunUntil(lobby, 6f, () => Count(host, "JQ_KILL_PLAYED") > 0));
+        Assert.True(RunUntil(lobby.Run, 6f, () => Count(host, "JQ_KILL_PLAYED") > 0));
         Assert.Equal(100, (int)host.Remote.health);
     }
 
@@ -78,14 +71,14 @@ public class PeerTests
     {
         var acks = new List<(string name, byte[] bytes)>();
         var lobby = Hunted(out dynamic host, out dynamic client, acks);
-        Assert.True(RunUntil(lobby, 8f, () => (int)client.Local.health == 50));
+        Assert.True(RunUntil(lobby.Run, 8f, () => (int)client.Local.health == 50));
         var (_, channel, _, damage) = lobby.Sent.First(m => m.name.Contains(".Damage."));
         client.Network.Receive(channel, 0UL, damage); lobby.Run(.1f);
         Assert.Equal(50, (int)client.Local.health);
         byte[] next = (byte[])damage.Clone(); BitConverter.GetBytes(BitConverter.ToUInt32(damage, 0) + 1).CopyTo(next, 0);
         client.Network.Receive(channel, 2UL, next); lobby.Run(.1f);
         Assert.Equal(50, (int)client.Local.health);
-        Assert.True(RunUntil(lobby, 20f, () => (bool)client.Local.isPlayerDead));
+        Assert.True(RunUntil(lobby.Run, 20f, () => (bool)client.Local.isPlayerDead));
         lobby.Run(.1f);
         // The client acknowledges the kill; the same acknowledgement from a client the hit was not sent to queues nothing.
         var (ackChannel, ack) = acks.Last();

@@ -30,9 +30,11 @@ static class World
         .GetValue(game.Plugin.transform.GetChild(0).GetComponent<JunkerQueenMod.QueenController>());
     public static ChargeState.Phase Phase(Game game) => Field<ChargeState>(game, "rules").Current;
     /// <summary>Runs frames, calling back after each, until the condition holds or the time is up; says whether it held.</summary>
-    public static bool RunUntil(Game game, float seconds, Func<bool> condition, Action eachFrame = null)
+    public static bool RunUntil(Game game, float seconds, Func<bool> condition, Action eachFrame = null) => RunUntil(game.Run, seconds, condition, eachFrame);
+    /// <summary>The same, for whatever steps the frames: one game, or the lobby of two.</summary>
+    public static bool RunUntil(Action<float> run, float seconds, Func<bool> condition, Action eachFrame = null)
     {
-        for (float t = 0; t < seconds; t += Game.FrameSeconds) { game.Run(Game.FrameSeconds); eachFrame?.Invoke(); if (condition()) return true; }
+        for (float t = 0; t < seconds; t += Game.FrameSeconds) { run(Game.FrameSeconds); eachFrame?.Invoke(); if (condition()) return true; }
         return false;
     }
     /// <summary>The names of the voice clips started while the frames run.</summary>

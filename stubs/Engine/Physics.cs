@@ -62,7 +62,7 @@ namespace UnityEngine
     public static class Physics
     {
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers) =>
-            Collider.All.ToArray().Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+            Collider.All.Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         /// <summary>Entry distance of a ray into a box and the face normal; a ray starting inside reports no entry.</summary>
         static bool Enter(Vector3 o, Vector3 d, Bounds b, out float t, out Vector3 normal)

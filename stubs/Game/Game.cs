@@ -28,8 +28,8 @@ namespace GameNetcodeStuff
     }
 }
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
-public enum ScreenShakeType { Big, Small, Long, VeryStrong }
+public enum CauseOfDeath { Unknown, Mauling }
+public enum ScreenShakeType { Big, Small }
 
 public interface INoiseListener { void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0); }
 

@@ -8,18 +8,15 @@ namespace LethalLib.Modules
     public static class NetworkPrefabs
     {
         static GameObject container;
-        /// <summary>Every registered network prefab.</summary>
-        public static readonly List<GameObject> Registered = new List<GameObject>();
         /// <summary>A GameObject with a NetworkObject under an inactive container, so the template stays inactive.</summary>
         public static GameObject CreateNetworkPrefab(string name)
         {
             if (!container) { container = new GameObject("NetworkPrefabContainer"); container.SetActive(false); }
             var prefab = new GameObject(name); prefab.transform.SetParent(container.transform, false);
             prefab.AddComponent<NetworkObject>();
-            Registered.Add(prefab);
             return prefab;
         }
-        internal static void Reset() { container = null; Registered.Clear(); }
+        internal static void Reset() { container = null; }
     }
 
     public static class Levels { public enum LevelTypes { None = 0, All = -1 } }
