@@ -7,7 +7,7 @@ static class Registration
     NavMeshAgent agent=prefab.AddComponent<NavMeshAgent>();agent.enabled=false;agent.height=2.13f;agent.radius=.225f;
     var ai=prefab.AddComponent<JunkerQueenAI>();ai.agent=agent;
     var eye=new GameObject("Eye");eye.transform.SetParent(prefab.transform,false);eye.transform.localPosition=Vector3.up*2.6f;ai.eye=eye.transform;
-    ai.meshRenderers=prefab.GetComponentsInChildren<MeshRenderer>();ai.skinnedMeshRenderers=new SkinnedMeshRenderer[0];
+    ai.meshRenderers=prefab.GetComponentsInChildren<MeshRenderer>(true);ai.skinnedMeshRenderers=new SkinnedMeshRenderer[0];
     ai.enemyBehaviourStates=new[]{new EnemyBehaviourState()};
     var collider=new GameObject("EnemyCollision");collider.transform.SetParent(prefab.transform,false);collider.layer=19;
     // With centre 1.48 and height 2.96 the trigger capsule spans from the root up to 2.96.

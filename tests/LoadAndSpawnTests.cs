@@ -10,6 +10,7 @@ public class LoadTests
         var entry = Enemies.spawnableEnemies.Single();
         Assert.Equal(("Junker Queen", 20), (entry.enemy.enemyName, entry.rarity));
         Assert.False(entry.enemy.enemyPrefab.activeInHierarchy);
+        Assert.Same(entry.enemy.enemyPrefab.transform.Find("Visual").GetComponentsInChildren<MeshRenderer>(true).Single(), entry.enemy.enemyPrefab.GetComponent<JunkerQueenAI>().meshRenderers.Single());
         Assert.Contains(entry.enemy, Resources.FindObjectsOfTypeAll<EnemyType>());
 
         Start(config: "[Spawning]\nSpawnWeight = 1500\n");

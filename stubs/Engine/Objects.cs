@@ -127,10 +127,10 @@ namespace UnityEngine
             for (Transform t = transform; t; t = t.parent) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
             return default;
         }
-        /// <summary>Without includeInactive, objects below this one whose own active flag is off are skipped with their children.</summary>
+        /// <summary>Without includeInactive, objects inactive in the hierarchy (this one too) are skipped with their children.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            var found = new List<T>(); Collect(found, includeInactive); return found.ToArray();
+            var found = new List<T>(); if (includeInactive || activeInHierarchy) Collect(found, includeInactive); return found.ToArray();
         }
         void Collect<T>(List<T> found, bool includeInactive)
         {
