@@ -375,11 +375,11 @@ namespace JunkerQueenMod
             bool found = false;
             float best = distance;
             Vector3 head = origin + Vector3.up * 1.65f;
-            for (int owner = 0; owner < 2; owner++)
+            for (int sweep = 0; sweep < 2; sweep++)
             {
-                Vector3 source = owner == 0 ? head : head + direction * (distance + .2f + .02f);
-                Vector3 cast = owner == 0 ? direction : -direction;
-                float span = owner == 0 ? distance : distance + .2f + .02f;
+                Vector3 source = sweep == 0 ? head : head + direction * (distance + .2f + .02f);
+                Vector3 cast = sweep == 0 ? direction : -direction;
+                float span = sweep == 0 ? distance : distance + .2f + .02f;
                 foreach (RaycastHit hit in Physics.CapsuleCastAll(source - Vector3.up * 1.1f, source, .1f, cast, span, -1, QueryTriggerInteraction.Ignore))
                 {
                     // Near-horizontal surfaces (|normal.y| > 0.85) and hits that start overlapped
@@ -388,11 +388,11 @@ namespace JunkerQueenMod
                     // A backward hit is converted to forward travel as distance + 0.02 − hit
                     // distance. Example: distance 1 and a backward hit at 0.7 give 0.32. Its
                     // normal is flipped so it faces the queen.
-                    float travelled = owner == 0 ? hit.distance : distance + .02f - hit.distance;
+                    float travelled = sweep == 0 ? hit.distance : distance + .02f - hit.distance;
                     if (travelled < -.01f || travelled > best) continue;
                     RaycastHit adjusted = hit;
                     adjusted.distance = Mathf.Max(0f, travelled);
-                    if (owner != 0) adjusted.normal = -hit.normal;
+                    if (sweep != 0) adjusted.normal = -hit.normal;
                     barrier = adjusted;
                     best = adjusted.distance;
                     found = true;
@@ -598,10 +598,10 @@ namespace JunkerQueenMod
                         actor.transform.position = new Vector3(actor.transform.position.x, stepFloor.y, actor.transform.position.z);
                     }
                 }
-                bool wall, contact; float partial = SlideSubstep(increment, out wall, out contact, out bool intentionalDrop, allowedDrop); moved += partial;
+                bool wall, contact; moved += SlideSubstep(increment, out wall, out contact, out bool substepSupported, allowedDrop);
                 // No floor after the substep reports lost support and ends the step. Only a charge
                 // can reach this.
-                if (!intentionalDrop) { supported = false; return moved; }
+                if (!substepSupported) { supported = false; return moved; }
                 if (ChargeFloor(actor.transform.position, out Vector3 grounded)) actor.transform.position = grounded;
                 else if (ChargeFloor(new Vector3(actor.transform.position.x, support.y, actor.transform.position.z), out grounded)) actor.transform.position = grounded;
                 else { actor.transform.position = support; stopped = true; return moved; }
@@ -766,8 +766,8 @@ namespace JunkerQueenMod
         private void RetreatToWalkable() {
             while (chargeTrail.Count > 0) {
                 Vector3 delta = chargeTrail[chargeTrail.Count - 1] - actor.transform.position;
-                float verticalAngle = Mathf.Abs(delta.y);delta.y=0;
-                if (delta.sqrMagnitude >= .01f || verticalAngle > .7f) break;
+                float verticalGap = Mathf.Abs(delta.y);delta.y=0;
+                if (delta.sqrMagnitude >= .01f || verticalGap > .7f) break;
                 chargeTrail.RemoveAt(chargeTrail.Count - 1);
             }
             if (chargeTrail.Count > 0) {
@@ -1063,13 +1063,13 @@ namespace JunkerQueenMod
         /// levels, and to none when there are several.
         /// </summary>
         private DoorLock FindDoor(Collider collider) {
-            string nativePart = collider.name.ToLowerInvariant();
+            string lowerName = collider.name.ToLowerInvariant();
             if (!collider.GetComponent<DoorLock>() &&
-                (nativePart.Contains("frame") || nativePart.Contains("threshold") || nativePart.Contains("floor") || nativePart.Contains("stair") || nativePart.Contains("step")))
+                (lowerName.Contains("frame") || lowerName.Contains("threshold") || lowerName.Contains("floor") || lowerName.Contains("stair") || lowerName.Contains("step")))
                 return null;
             DoorLock direct = collider.GetComponentInParent<DoorLock>();
             if (direct) return direct;
-            if (collider.name.ToLowerInvariant().Contains("door"))
+            if (lowerName.Contains("door"))
             {
                 Transform parent = collider.transform.parent;
                 for (int levels = 0; levels < 2 && parent; levels++, parent = parent.parent)
@@ -1134,8 +1134,8 @@ namespace JunkerQueenMod
             }
             if (!float.IsPositiveInfinity(best)) return true;
             if (!NavMesh.SamplePosition(requested, out NavMeshHit floor, .3f, -1) || Mathf.Abs(floor.position.y - requested.y) > .25f) return false;
-            Vector3 grounded = floor.position - requested; grounded.y = 0;
-            if (grounded.sqrMagnitude > .0004f) return false;
+            Vector3 offset = floor.position - requested; offset.y = 0;
+            if (offset.sqrMagnitude > .0004f) return false;
             placement = floor.position;
             return true;
         }
@@ -1294,8 +1294,8 @@ namespace JunkerQueenMod
             bool blocked = Physics.Linecast(ear, position + Vector3.up, StartOfRound.Instance.collidersAndRoomMask, QueryTriggerInteraction.Ignore);
             float radius = HearingRanges.Noise(loudness, blocked);
             if (Vector3.Distance(actor.transform.position, position) > radius) return;
-            Vector3 headingAngle = position - actor.transform.position; headingAngle.y = 0;
-            if (headingAngle.sqrMagnitude > .001f)
+            Vector3 heading = position - actor.transform.position; heading.y = 0;
+            if (heading.sqrMagnitude > .001f)
             {
                 heardPosition = position; listenUntil = Time.time + 5f;
             }
