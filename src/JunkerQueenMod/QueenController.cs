@@ -1153,7 +1153,7 @@ namespace JunkerQueenMod
                 if (!imperiumLookedUp)
                 {
                     imperiumLookedUp = true;
-                    foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) { imperiumType = assembly.GetType("Imperium.Imperium"); if (imperiumType != null) break; }
+                    foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) { imperiumType = assembly.GetType("Imperium.Imperium"); if (imperiumType != null) break; }
                 }
                 if (imperiumType == null) return false;
                 object manager = imperiumType.GetProperty("PlayerManager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
@@ -1790,7 +1790,7 @@ namespace JunkerQueenMod
         private bool detached, assetsReady;
         private float disposeAfter;
         private string StateChannel, DamageChannel;
-        private BepInEx.Logging.ManualLogSource Logger { get { return owner.Log; } }
+        private ManualLogSource Logger { get { return owner.Log; } }
         /// <summary>
         /// Each message channel carries this queen's id, so several queens keep separate handlers.
         /// The body attaches later, in Update, once the round is ready.
@@ -2138,18 +2138,18 @@ namespace JunkerQueenMod
                 if (actor && actor.scene.name == "HideAndDontSave" && !actor.transform.parent && RoundManager.Instance && RoundManager.Instance.gameObject.scene.IsValid()) SceneManager.MoveGameObjectToScene(actor, RoundManager.Instance.gameObject.scene);
                 Type imperium = Type.GetType("Imperium.Imperium, giosuel.Imperium", false);
                 if (imperium == null) yield break;
-                System.Reflection.PropertyInfo managerProperty = imperium.GetProperty("ObjectManager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                PropertyInfo managerProperty = imperium.GetProperty("ObjectManager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 object manager = managerProperty?.GetValue(null, null);
                 if (manager == null) yield break;
-                System.Reflection.MethodInfo refresh = manager.GetType().GetMethod("RefreshLevelEntities", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo refresh = manager.GetType().GetMethod("RefreshLevelEntities", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (refresh == null) yield break;
                 refresh.Invoke(manager, null);
                 string status = "n/a";
                 if (actor)
                 {
-                    System.Reflection.FieldInfo entities = manager.GetType().GetField("CurrentLevelEntities", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    FieldInfo entities = manager.GetType().GetField("CurrentLevelEntities", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     object state = entities?.GetValue(manager);
-                    System.Reflection.PropertyInfo value = state?.GetType().GetProperty("Value");
+                    PropertyInfo value = state?.GetType().GetProperty("Value");
                     if (value?.GetValue(state, null) is IEnumerable tracked)
                     {
                         status = "false";
