@@ -16,7 +16,7 @@ static class Registration
     collider.AddComponent<JunkerQueenNoiseRelay>().queen=ai;
     // MaxCount of two matches the cap Attach enforces; the flat curve keeps the probability
     // multiplier at 1.
-    Type=ScriptableObject.CreateInstance<EnemyType>();Type.hideFlags=HideFlags.DontUnloadUnusedAsset;Type.name="Junker Queen";Type.enemyName="Junker Queen";Type.enemyPrefab=prefab;Type.MaxCount=2;Type.PowerLevel=1.5f;Type.probabilityCurve=AnimationCurve.Constant(0f,1f,1f);ai.enemyType=Type;
+    Type=ScriptableObject.CreateInstance<EnemyType>();Type.hideFlags=HideFlags.DontUnloadUnusedAsset;Type.name="Junker Queen";Type.enemyName="Junker Queen";Type.enemyPrefab=prefab;Type.MaxCount=QueenScope.Cap;Type.PowerLevel=1.5f;Type.probabilityCurve=AnimationCurve.Constant(0f,1f,1f);ai.enemyType=Type;
     Enemies.RegisterEnemy(Type,rarity,Levels.LevelTypes.All,Enemies.SpawnType.Default);Type.spawningDisabled=false;
     // The template must stay inactive; this throws and Plugin.Awake then disables the plugin.
     if(prefab.activeInHierarchy)throw new System.Exception("Junker Queen template must stay inactive in the prefab container");

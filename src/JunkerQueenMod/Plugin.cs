@@ -17,7 +17,7 @@ namespace JunkerQueenMod {[BepInDependency("evaisa.lethallib")][BepInPlugin("mod
  /// Only Queens whose controllers still report a living Queen count toward the cap of two, and only
  /// the server despawns the extra one; clients never despawn and a repeated id is ignored.
  /// </summary>
- internal void Attach(JunkerQueenAI ai){if(!enabled||!ai||!ai.NetworkObject||!ai.NetworkObject.IsSpawned)return;ulong id=ai.NetworkObjectId;if(queens.ContainsKey(id))return;int living=0;foreach(QueenController q in queens.Values)if(q&&q.HasLivingQueen)living++;if(ai.IsServer&&living>=2){Logger.LogInfo("JQ_CAP_REJECTED: two Queens already active");ai.NetworkObject.Despawn();return;}
+ internal void Attach(JunkerQueenAI ai){if(!enabled||!ai||!ai.NetworkObject||!ai.NetworkObject.IsSpawned)return;ulong id=ai.NetworkObjectId;if(queens.ContainsKey(id))return;int living=0;foreach(QueenController q in queens.Values)if(q&&q.HasLivingQueen)living++;if(ai.IsServer&&living>=QueenScope.Cap){Logger.LogInfo("JQ_CAP_REJECTED: two Queens already active");ai.NetworkObject.Despawn();return;}
   // The controller is added to the map before Initialize runs, and it lives under the plugin's
   // object.
   GameObject go=new GameObject("JunkerQueenController-"+id);go.transform.SetParent(transform,false);var controller=go.AddComponent<QueenController>();queens.Add(id,controller);controller.Initialize(this,ai);}
