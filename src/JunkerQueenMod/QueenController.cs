@@ -561,9 +561,9 @@ namespace JunkerQueenMod
             }
             bool footprint = FootprintFloor(actor.transform.position, distance + .05f, out Vector3 footprintPoint);
             if (!have && !footprint) return false;
-            Vector3 target = have ? body.point : footprintPoint;
-            if (footprint && footprintPoint.y > target.y) target = footprintPoint;
-            actor.transform.position = new Vector3(actor.transform.position.x, target.y, actor.transform.position.z);
+            Vector3 landing = have ? body.point : footprintPoint;
+            if (footprint && footprintPoint.y > landing.y) landing = footprintPoint;
+            actor.transform.position = new Vector3(actor.transform.position.x, landing.y, actor.transform.position.z);
             // Landing resets fall timing and hands control to wall recovery, so the queen
             // repositions before any new windup.
             fallSpeed = 0f; fallStarted = 0f; rules.Land(); BeginWallRecovery();
@@ -771,8 +771,8 @@ namespace JunkerQueenMod
                 chargeTrail.RemoveAt(chargeTrail.Count - 1);
             }
             if (chargeTrail.Count > 0) {
-                Vector3 target = chargeTrail[chargeTrail.Count - 1] - actor.transform.position; target.y = 0;
-                SlideStep(Vector3.ClampMagnitude(target, roam * Time.deltaTime), out _, out _);
+                Vector3 toward = chargeTrail[chargeTrail.Count - 1] - actor.transform.position; toward.y = 0;
+                SlideStep(Vector3.ClampMagnitude(toward, roam * Time.deltaTime), out _, out _);
                 return;
             }
             if (!hasWalkablePosition) return;
@@ -799,8 +799,8 @@ namespace JunkerQueenMod
                 float angle = (pass - 1) * Mathf.PI * .25f;
                 Vector3 sample = pass == 0 ? center : center + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * (.2f + .1f * ((pass - 1) / 8));
                 if (!NavMesh.SamplePosition(sample, out NavMeshHit h, .45f, NavMesh.AllAreas) || Mathf.Abs(h.position.y - center.y) > .55f) continue;
-                Vector3 target = h.position - center; target.y = 0;
-                if (target.sqrMagnitude > .0001f && NearestWall(center, target.normalized, target.magnitude, out RaycastHit stairWall) && !TryStairStep(target, stairWall, false)) continue;
+                Vector3 offset = h.position - center; offset.y = 0;
+                if (offset.sqrMagnitude > .0001f && NearestWall(center, offset.normalized, offset.magnitude, out RaycastHit stairWall) && !TryStairStep(offset, stairWall, false)) continue;
                 if (!ChargeFloor(h.position, out Vector3 floor) || h.position.y - floor.y > .55f || floor.y - h.position.y > .3f) continue;
                 agent.enabled = true;
                 if (!agent.Warp(h.position)) continue;
